@@ -15,6 +15,7 @@ from pack import pack
 
 INSTALL = "^B.*U C.*I .*T$"
 STATUS = "^S.*n s.*ng c.*i"
+ERROR_BOX = "^C.*i .*t LoginAuto Pro$"
 
 
 def wait(condition, timeout=30):
@@ -157,11 +158,13 @@ class Installer(unittest.TestCase):
             with self.subTest(exe.name):
                 p = self.start(exe)
                 status = window(STATUS)
-                click(INSTALL)
-                window("^C.*i .*t LoginAuto Pro$")  # the error box
-                click("^OK$")
-                window("^TH.* L.*I C.*I .*T$")
-                self.assertRegex(xdotool("getwindowname", status), "^Lỗi cài đặt: .*" + reason)
+                # the retry button is enabled again and runs the install again
+                for button in (INSTALL, "^TH.* L.*I C.*I .*T$"):
+                    click(button)
+                    window(ERROR_BOX)
+                    click("^OK$")
+                    wait(lambda: not xdotool("search", "--name", ERROR_BOX))
+                    self.assertRegex(xdotool("getwindowname", status), "^Lỗi cài đặt: .*" + reason)
                 self.assertFalse(self.install_dir.exists())
                 p.kill()
                 p.wait()
