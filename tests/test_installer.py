@@ -74,16 +74,20 @@ class Installer(unittest.TestCase):
     def run_exe(self, exe, *args):
         return subprocess.run(["mono", str(exe), *args], env=self.env, timeout=60).returncode
 
-    def start(self, exe, *args):
+    def start(self, exe):
         with open(self.out, "a") as out:
-            p = subprocess.Popen(["mono", str(exe), *args], env=self.env, stdout=out, stderr=subprocess.STDOUT)
+            p = subprocess.Popen(["mono", str(exe)], env=self.env, stdout=out, stderr=subprocess.STDOUT)
         self.addCleanup(p.kill)
         return p
 
-    def install(self, exe=SETUP):
-        p = self.start(exe)
+    def install(self):
+        p = self.start(SETUP)
         click(INSTALL)
         self.assertEqual(p.wait(60), 0)
+
+    def assert_payload_in(self, folder):
+        for f in PAYLOAD.rglob("*.*"):
+            self.assertEqual((folder / f.relative_to(PAYLOAD)).read_bytes(), f.read_bytes())
 
     def app_started_from(self, folder):
         wait(lambda: f"LoginAutoPro started from {folder}\n" in self.out.read_text())
@@ -92,8 +96,7 @@ class Installer(unittest.TestCase):
     def test_headless_extract_writes_the_payload_and_refuses_a_bare_stub(self):
         out = self.tmp / "out"
         self.assertEqual(self.run_exe(SETUP, f"--headless-test-extract={out}"), 0)
-        for f in PAYLOAD.rglob("*.*"):
-            self.assertEqual((out / f.relative_to(PAYLOAD)).read_bytes(), f.read_bytes())
+        self.assert_payload_in(out)
         self.assertEqual((out / "Uninstall_LoginAuto_Pro.exe").read_bytes(), STUB.read_bytes())
         self.assertEqual(self.run_exe(STUB, f"--headless-test-extract={self.tmp / 'bare'}"), 2)
         self.assertFalse((self.tmp / "bare").exists())
@@ -118,8 +121,7 @@ class Installer(unittest.TestCase):
         self.install_dir.mkdir(parents=True)
         (self.install_dir / "LoginAutoPro.exe.old_1").write_bytes(b"left over")
         self.install()
-        for f in PAYLOAD.rglob("*.*"):
-            self.assertEqual((self.install_dir / f.relative_to(PAYLOAD)).read_bytes(), f.read_bytes())
+        self.assert_payload_in(self.install_dir)
         self.assertFalse((self.install_dir / "LoginAutoPro.exe.old_1").exists())
         registry = (self.home / REGISTRY).read_text()
         for value in ("InstallLocation", "DisplayIcon", "UninstallString"):
