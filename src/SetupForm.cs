@@ -228,6 +228,13 @@ namespace SetupStubLoginAuto
             // touch the TextBox.
             string targetDir = txtDir.Text.Trim();
             if (string.IsNullOrEmpty(targetDir)) return;
+            // A typed path gets the program folder appended as a browsed one does, because
+            // uninstall deletes the whole install folder.
+            if (!targetDir.EndsWith("LoginAuto Pro", StringComparison.OrdinalIgnoreCase))
+            {
+                targetDir = Path.Combine(targetDir, "LoginAuto Pro");
+                txtDir.Text = targetDir;
+            }
 
             isRunning = true;
             txtDir.Enabled = false;

@@ -139,6 +139,13 @@ class Installer(unittest.TestCase):
         click(INSTALL)
         self.assertEqual(p.wait(60), 0)
         self.app_started_from(self.home / "LoginAuto Pro")
+        # a typed folder gets it too, so uninstall does not delete the folder typed
+        p = self.start(SETUP)
+        click("^" + str(self.install_dir))
+        xdotool("key", "ctrl+a", "type", str(self.tmp))
+        click(INSTALL)
+        self.assertEqual(p.wait(60), 0)
+        self.app_started_from(self.tmp / "LoginAuto Pro")
 
     # J3
     def test_open_button_after_install_starts_the_app(self):
