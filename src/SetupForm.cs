@@ -387,9 +387,18 @@ namespace SetupStubLoginAuto
                     }
                     catch
                     {
-                        // If the retry also fails, runtime files, .exe and .dll are left as they
-                        // are and the install continues. Any other file rethrows and aborts the
-                        // install.
+                        // If the retry also fails, the old file is moved back, so runtime files,
+                        // .exe and .dll are left as they are and the install continues. Any other
+                        // file rethrows and aborts the install.
+                        try
+                        {
+                            if (File.Exists(backupName))
+                            {
+                                File.Delete(longPath);
+                                File.Move(backupName, longPath);
+                            }
+                        }
+                        catch { }
                         if (isRuntime ||
                             relNorm.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ||
                             relNorm.EndsWith(".dll", StringComparison.OrdinalIgnoreCase))
