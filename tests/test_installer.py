@@ -1,6 +1,6 @@
 """Tests of the packed installer, run as a user runs it: mono on the built exe, the window driven
 with xdotool on the display in DISPLAY, HOME set to a temporary folder. Run ./build.sh first."""
-import json, os, shutil, signal, socket, struct, subprocess, sys, tempfile, time, unittest
+import ctypes, json, os, shutil, signal, socket, struct, subprocess, sys, tempfile, time, unittest
 import urllib.request
 from pathlib import Path
 
@@ -16,6 +16,9 @@ from pack import pack
 INSTALL = "^B.*U C.*I .*T$"
 STATUS = "^S.*n s.*ng c.*i"
 ERROR_BOX = "^C.*i .*t LoginAuto Pro$"
+# One connection held for the whole run: Xvfb resets when its last client leaves, and a mono
+# started meanwhile fails with "Could not open display".
+DISPLAY_HELD = ctypes.CDLL("libX11.so.6").XOpenDisplay(None)
 
 
 def wait(condition, timeout=30):
