@@ -433,7 +433,7 @@ namespace SetupStubLoginAuto
                     // The last 16 bytes are a footer: bytes 0-7 hold the payload start offset as a
                     // UInt64 (read in machine byte order) and bytes 8-15 the ASCII marker. With a
                     // 10,000,000-byte file and offset 9,000,000, the zip is 10,000,000 - 16 -
-                    // 9,000,000 = 9,999,984 bytes.
+                    // 9,000,000 = 999,984 bytes.
                     if (read != 16 || Encoding.ASCII.GetString(footerBuf, 8, 8) != SfxMagic)
                         throw new InvalidDataException("Không tìm thấy gói dữ liệu nén LA2026OK trong bộ cài.");
 
