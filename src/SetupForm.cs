@@ -632,8 +632,8 @@ namespace SetupStubLoginAuto
                     CreateShortcutFile(lnk, exePath, installDir, icoPath);
                 }
 
-                string startupMenu = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
-                string programsDir = Path.Combine(startupMenu, "LoginAuto Pro");
+                string startMenuPrograms = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
+                string programsDir = Path.Combine(startMenuPrograms, "LoginAuto Pro");
                 Directory.CreateDirectory(programsDir);
                 string startLnk = Path.Combine(programsDir, "LoginAuto Pro.lnk");
                 CreateShortcutFile(startLnk, exePath, installDir, icoPath);
@@ -767,8 +767,8 @@ namespace SetupStubLoginAuto
                 string lnk = Path.Combine(desktopDir, "LoginAuto Pro.lnk");
                 if (File.Exists(lnk)) File.Delete(lnk);
 
-                string startupMenu = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
-                string programsDir = Path.Combine(startupMenu, "LoginAuto Pro");
+                string startMenuPrograms = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
+                string programsDir = Path.Combine(startMenuPrograms, "LoginAuto Pro");
                 if (Directory.Exists(programsDir)) Directory.Delete(programsDir, true);
 
                 Registry.CurrentUser.DeleteSubKeyTree("Software\\Microsoft\\Windows\\CurrentVersion\\Uninstall\\LoginAutoPro", false);
