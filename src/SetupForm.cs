@@ -191,15 +191,15 @@ namespace SetupStubLoginAuto
                 {
                     if (!string.IsNullOrWhiteSpace(fbd.SelectedPath))
                     {
-                        string chon = fbd.SelectedPath.Trim();
+                        string chosen = fbd.SelectedPath.Trim();
                         // The program folder is appended unless the chosen path already ends with
                         // it. Uninstall later deletes the whole folder the uninstaller runs from,
                         // so the app is kept in its own folder.
-                        if (!chon.EndsWith("LoginAuto Pro", StringComparison.OrdinalIgnoreCase))
+                        if (!chosen.EndsWith("LoginAuto Pro", StringComparison.OrdinalIgnoreCase))
                         {
-                            chon = Path.Combine(chon, "LoginAuto Pro");
+                            chosen = Path.Combine(chosen, "LoginAuto Pro");
                         }
-                        txtDir.Text = chon;
+                        txtDir.Text = chosen;
                     }
                 }
             }
