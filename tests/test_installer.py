@@ -95,7 +95,6 @@ class Installer(unittest.TestCase):
     def app_started_from(self, folder):
         wait(lambda: f"LoginAutoPro started from {folder}\n" in self.out.read_text())
 
-    # J7
     def test_headless_extract_writes_the_payload_and_refuses_a_bare_stub(self):
         out = self.tmp / "out"
         self.assertEqual(self.run_exe(SETUP, f"--headless-test-extract={out}"), 0)
@@ -119,7 +118,6 @@ class Installer(unittest.TestCase):
         self.assertEqual((out / "runtime/same.bin").read_bytes(), b"old!")
         self.assertEqual((out / "runtime/other.bin").read_bytes(), b"longer")
 
-    # J1
     def test_install_into_the_default_folder(self):
         self.install_dir.mkdir(parents=True)
         (self.install_dir / "LoginAutoPro.exe.old_1").write_bytes(b"left over")
@@ -133,7 +131,6 @@ class Installer(unittest.TestCase):
         self.app_started_from(self.install_dir)
         wait(backend_pid)
 
-    # J2
     def test_chosen_folder_gets_the_program_folder_appended(self):
         p = self.start(SETUP)
         click("^Ch.*c\\.\\.\\.$")
@@ -150,7 +147,6 @@ class Installer(unittest.TestCase):
         self.assertEqual(p.wait(60), 0)
         self.app_started_from(self.tmp / "LoginAuto Pro")
 
-    # J3
     def test_open_button_after_install_starts_the_app(self):
         p = self.start(SETUP)
         status = window(STATUS)
@@ -162,7 +158,6 @@ class Installer(unittest.TestCase):
         self.assertEqual(p.wait(30), 0)
         self.app_started_from(self.install_dir)
 
-    # J4
     def test_failed_install_shows_the_error_and_offers_a_retry(self):
         damaged = self.tmp / "damaged.exe"
         damaged.write_bytes(SETUP.read_bytes()[:-16] + struct.pack("<Q", 100) + b"LA2026OK")
@@ -181,7 +176,7 @@ class Installer(unittest.TestCase):
                 p.kill()
                 p.wait()
 
-    # J5, the polite stage: without cmd.exe on PATH only the shutdown call can stop the backend
+    # without cmd.exe on PATH only the shutdown call can stop the backend
     def test_second_install_shuts_the_running_backend_down(self):
         self.env["PATH"] = os.environ["PATH"]
         self.install()
@@ -190,7 +185,6 @@ class Installer(unittest.TestCase):
         self.assertNotEqual(wait(backend_pid), first)
         self.assertFalse(Path(f"/proc/{first}").exists())
 
-    # J5, the forced stage
     def test_install_kills_a_listener_that_ignores_the_shutdown_call(self):
         deaf = subprocess.Popen([sys.executable, "-c", "import socket, time; s = socket.socket(); "
                                  "s.setsockopt(socket.SOL_SOCKET, socket.SO_REUSEADDR, 1); s.bind(('127.0.0.1', 18950)); s.listen(); time.sleep(120)"])
@@ -200,7 +194,6 @@ class Installer(unittest.TestCase):
         self.assertEqual(deaf.wait(10), -signal.SIGKILL)
         wait(backend_pid)
 
-    # J8
     def test_silent_uninstall_removes_what_the_install_made(self):
         for name, args in (("Uninstall_LoginAuto_Pro.exe", ["/S"]), ("Remover.exe", ["--uninstall", "--silent"])):
             with self.subTest(name):
